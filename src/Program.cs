@@ -41,6 +41,7 @@ namespace Plw2Csv
         /// </summary>
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
             bool printSettings = false;
         
