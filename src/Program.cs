@@ -167,7 +167,7 @@ namespace Plw2Csv
                     double minutes = ((hours - (double)Hour) * 60);
                     int Minute = (int)minutes;
                     // Second calculation
-                    int Second = (int)((minutes - Minute) * 60);
+                    int Second = (int)Math.Round((minutes - Minute) * 60);
 
                     // instance for future calendar conversion
                     DateTime calendar = new DateTime();
