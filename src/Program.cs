@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -224,7 +225,7 @@ namespace Plw2Csv
                         // Write to file
                         textOutput.AddLast(totalDif.ToString() + "," + dateConvert(calcSampleDate(calendar, timingInfoFlag, totalDif)));
                         for (uint i = 0; i < numChannels; i++) {
-                            textOutput.AddLast("," + channelData[i].ToString());
+                            textOutput.AddLast("," + channelData[i].ToString(CultureInfo.InvariantCulture));
                             Console.WriteLine(channelData[i]);
                         }
                         textOutput.AddLast("\n");

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -15,7 +16,7 @@ namespace Plw2Csv.Tests
     {
         const string Prompt = "Choose folder/file to convert: ";
 
-        static readonly float[][] ThreeSamples = { new[] { 20f, -7f }, new[] { 21f, 0f }, new[] { 22f, 3f } };
+        static readonly float[][] ThreeSamples = { new[] { 20.5f, -7f }, new[] { 21f, 0f }, new[] { 22f, 3f } };
 
         /// <summary>
         /// Writes a .plw recording that starts on day 738000 at the given seconds since midnight,
@@ -63,11 +64,17 @@ namespace Plw2Csv.Tests
         public void SingleFileIsConvertedWithStartTimeToTheSecond()
         {
             string plw = WritePlw(NewFolder(), "rec.plw", 45297, ThreeSamples);
-
-            Run(plw + "\n");
+            CultureInfo saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try {
+                Run(plw + "\n");
+            }
+            finally {
+                CultureInfo.CurrentCulture = saved;
+            }
 
             Assert.Equal("Sample number, Date/Time,Temp (C),Volt (V)\n" +
-                         "0,29/7/2021 12:34:57,20,-7\n" +
+                         "0,29/7/2021 12:34:57,20.5,-7\n" +
                          "1,29/7/2021 12:34:58,21,0\n" +
                          "2,29/7/2021 12:34:59,22,3\n", File.ReadAllText(plw + "_1.csv"));
         }
