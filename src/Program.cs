@@ -364,8 +364,8 @@ namespace Plw2Csv
             string infoLine = "Sample number, Date/Time";
             foreach (string info in channelInfo) {
                 infoLine += ",";
-                // A null entry, for a channel with no name found, throws here.
-                infoLine += info.Replace("\n","");
+                // A null entry, for a channel with no name found, leaves its column title empty.
+                infoLine += info?.Replace("\n","");
             }
             infoLine += "\n";
             outFile.print(infoLine);
