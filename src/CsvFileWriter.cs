@@ -21,8 +21,8 @@ namespace PLW2CSV
         /// </summary>
         /// <param name="row"> The row to write to the CSV file.</param>
         public void WriteRow(CsvRow row) {
-            // Values containing a quote or a comma are wrapped in quotes, with inner quotes
-            // doubled. For example, a"b becomes "a""b".
+            // Values containing a quote, a comma or a line break are wrapped in quotes, with
+            // inner quotes doubled. For example, a"b becomes "a""b".
             StringBuilder builder = new StringBuilder();
             bool firstColumn = true;
             foreach (string value in row) {
@@ -32,7 +32,7 @@ namespace PLW2CSV
                 }
 
                 // Quote the values that require it
-                if (value.IndexOfAny(new char[] { '"', ',' }) != -1) {
+                if (value.IndexOfAny(new char[] { '"', ',', '\n', '\r' }) != -1) {
                     builder.AppendFormat("\"{0}\"", value.Replace("\"", "\"\""));
                 }
                 else {
