@@ -72,7 +72,7 @@ namespace Plw2Csv
         private static void ConvertToCsv(bool printSettings) {
             // Loop for each file
             foreach (string fileName in files) {
-                uint Byte = 0;
+                uint bytesPerSample = 0;
                 uint samples = 0;
 
 
@@ -150,8 +150,8 @@ namespace Plw2Csv
                     uint FirstTimingSampleNumber = reader.ReadUInt32();
                     Console.WriteLine("First sample: " + FirstTimingSampleNumber);
 
-                    // More ignored data
-                    Byte = reader.ReadUInt32();
+                    // Bytes in each sample row, then more ignored data
+                    bytesPerSample = reader.ReadUInt32();
                     reader.ReadUInt32();
 
                     // Use delta time and calculate
@@ -243,7 +243,7 @@ namespace Plw2Csv
                     }
 
                     // Set the reading position to the start of the free space.
-                    reader.BaseStream.Position = headerSize + (Byte * currentLine);
+                    reader.BaseStream.Position = headerSize + (bytesPerSample * currentLine);
 
 
                     LinkedList<byte> freeSpace = new LinkedList<byte>();
