@@ -205,7 +205,7 @@ namespace Plw2Csv
                     reader.BaseStream.Position = headerSize;
 
                     // Prepare reading
-                    byte[] difData = new byte[4 * (numChannels + 1)];
+                    byte[] sampleData = new byte[4 * (numChannels + 1)];
                     float[] channelData = new float[numChannels];
                     uint numberOfSamplesTaken = 0;
 
@@ -213,17 +213,17 @@ namespace Plw2Csv
 
                     int currentLine = 0;
                     // Read the sample data until we've read the correct amount, or there is no more data left.
-                    while (reader.Read(difData, 0, 4 * (int)(numChannels + 1)) == 4 * (numChannels + 1) && numberOfSamplesTaken < maxSamples) {
-                        // Calculates the inverse cumulative difference
-                        int totalDif = arr2int(difData, 0);
+                    while (reader.Read(sampleData, 0, 4 * (int)(numChannels + 1)) == 4 * (numChannels + 1) && numberOfSamplesTaken < maxSamples) {
+                        // Sample number, which is also the time marker
+                        int sampleNumber = arr2int(sampleData, 0);
 
                         // Fill channel data
                         for (uint i = 0; i < numChannels; i++) {
                             // amount of channels
-                            channelData[i] = arr2float(difData, (int)(4 * (i + 1)));
+                            channelData[i] = arr2float(sampleData, (int)(4 * (i + 1)));
                         }
                         // Write to file
-                        textOutput.AddLast(totalDif.ToString() + "," + dateConvert(calcSampleDate(calendar, timingInfoFlag, totalDif)));
+                        textOutput.AddLast(sampleNumber.ToString() + "," + dateConvert(calcSampleDate(calendar, timingInfoFlag, sampleNumber)));
                         for (uint i = 0; i < numChannels; i++) {
                             textOutput.AddLast("," + channelData[i].ToString(CultureInfo.InvariantCulture));
                             Console.WriteLine(channelData[i]);
@@ -322,7 +322,7 @@ namespace Plw2Csv
 
 
                     textOutput.Clear();
-                    difData = new byte[4 * (numChannels + 1)];
+                    sampleData = new byte[4 * (numChannels + 1)];
                     channelData = new float[numChannels];
                     numberOfSamplesTaken = 0;
                     currentLine = 0;
