@@ -160,9 +160,9 @@ namespace Plw2Csv
                     reader.BaseStream.Position = 0x24E;
                     // Seconds since midnight: 45296 gives hours 12.58…, so Hour 12, Minute 34,
                     // Second 56.
-                    double theTime = (uint)reader.ReadUInt32();
+                    double secondsSinceMidnight = (uint)reader.ReadUInt32();
                     // Hour calculation
-                    double hours = ((theTime / (60 * 60)));
+                    double hours = ((secondsSinceMidnight / (60 * 60)));
                     int Hour = (int)hours;
                     // Minute calculation
                     double minutes = ((hours - (double)Hour) * 60);
@@ -249,10 +249,10 @@ namespace Plw2Csv
                     LinkedList<byte> freeSpace = new LinkedList<byte>();
 
                     // Read the rest of the file.
-                    int position;
-                    while ((position = reader.BaseStream.ReadByte()) != -1) {
+                    int nextByte;
+                    while ((nextByte = reader.BaseStream.ReadByte()) != -1) {
 
-                        freeSpace.AddLast((byte)position);
+                        freeSpace.AddLast((byte)nextByte);
                     }
 
                     byte[] freeSpaceData = freeSpace.ToArray();
