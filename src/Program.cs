@@ -160,12 +160,12 @@ namespace Plw2Csv
                     reader.BaseStream.Position = 0x24E;
                     // Seconds since midnight: 45296 gives hours 12.58…, so Hour 12, Minute 34,
                     // Second 56.
-                    double secondsSinceMidnight = (uint)reader.ReadUInt32();
+                    double secondsSinceMidnight = reader.ReadUInt32();
                     // Hour calculation
                     double hours = ((secondsSinceMidnight / (60 * 60)));
                     int Hour = (int)hours;
                     // Minute calculation
-                    double minutes = ((hours - (double)Hour) * 60);
+                    double minutes = ((hours - Hour) * 60);
                     int Minute = (int)minutes;
                     // Second calculation
                     int Second = (int)Math.Round((minutes - Minute) * 60);
@@ -402,7 +402,7 @@ namespace Plw2Csv
             int[] arr = new int[inB.Length];
 
             for (int j = 0; j < inB.Length; j++){
-                arr[j] = inB[j] < 0 ? (int)(inB[j] + 256) : (int)inB[j];
+                arr[j] = inB[j] < 0 ? inB[j] + 256 : inB[j];
             }
 
             return ((arr[i + 0])) +
@@ -428,7 +428,7 @@ namespace Plw2Csv
 
             i = start;
             for (; i < start + len; i++) {
-                bytes[bytesIndex] = (int)(arr[i]);
+                bytes[bytesIndex] = arr[i];
                 bytesIndex++;
             }
 
