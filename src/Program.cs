@@ -375,9 +375,7 @@ namespace Plw2Csv
         /// timeMarker is a raw sample marker and is multiplied by the unit's length in seconds.
         /// </summary>
         private static DateTime calcSampleDate(DateTime startDate, int timingUnits, int timeMarker) {
-            DateTime sampleDate = startDate;
-            sampleDate = sampleDate.AddSeconds(timeMarker * intervalMultipliers[timingUnits]);
-            return sampleDate;
+            return startDate.AddSeconds(timeMarker * intervalMultipliers[timingUnits]);
         }
         private static String dateConvert(DateTime calIn) {
             // Converting DateTime to necessary info
