@@ -476,7 +476,6 @@ namespace Plw2Csv
 
                 //remove any invalid characters from the path string
                 folder = folder.Replace("\"","");
-                folder = folder.Replace("\"","");
 
 
                 // Read input agruements for folder directory
