@@ -268,28 +268,28 @@ namespace Plw2Csv
                     int channelNameEnd = 0;
 
 
-                    int currentChannel = 0;
-                    int channelInfoPosition = 0;
+                    int parameterStart = 0;
+                    int parameterEnd = 0;
                     // Loops until no further "[Parameter" tag is found after the previous closing
                     // bracket.
-                    while (currentChannel != -1) {
-                        currentChannel = infoString.IndexOf("[Parameter", channelInfoPosition);
-                        if (currentChannel != -1 && channelInfoPosition != -1) {
+                    while (parameterStart != -1) {
+                        parameterStart = infoString.IndexOf("[Parameter", parameterEnd);
+                        if (parameterStart != -1 && parameterEnd != -1) {
 
-                            channelInfoPosition = infoString.IndexOf("]", currentChannel);
+                            parameterEnd = infoString.IndexOf("]", parameterStart);
                             // Takes the number after the space in "[Parameter N", for example
                             // "[Parameter 2" gives 2. Text that is not a number throws, which
                             // abandons this recording.
-                            int channelNumber = Int32.Parse(infoString.Substring(currentChannel, channelInfoPosition - currentChannel).Split(' ')[1]);
-                            if (currentChannel != -1 && channelInfoPosition != -1 && channelNumber != -1) {
+                            int channelNumber = Int32.Parse(infoString.Substring(parameterStart, parameterEnd - parameterStart).Split(' ')[1]);
+                            if (parameterStart != -1 && parameterEnd != -1 && channelNumber != -1) {
 
 
-                                channelNameStart = infoString.IndexOf("Name=", channelInfoPosition);
+                                channelNameStart = infoString.IndexOf("Name=", parameterEnd);
                                 if (channelNameStart != -1) {
                                     channelNameEnd = infoString.IndexOf("\n", channelNameStart);
                                     string channelName = infoString.Substring(channelNameStart, channelNameEnd - channelNameStart);
                                     // Find Units
-                                    int unitStart = infoString.IndexOf("InputUnits=", currentChannel);
+                                    int unitStart = infoString.IndexOf("InputUnits=", parameterStart);
                                     int unitEnd = infoString.IndexOf("\n", unitStart);
                                     string unit = infoString.Substring(unitStart, unitEnd - unitStart).Replace("\r", "").Replace("InputUnits=", "");
 
