@@ -16,10 +16,10 @@ namespace Plw2Csv
         StreamWriter currentFile;
 
 
-        public EnumPrintStream(string fdIn, int startIn, string ext)
+        public EnumPrintStream(string baseFileNameIn, int startIn, string ext)
         {
             currentNumber = startIn;
-            baseFileName = fdIn;
+            baseFileName = baseFileNameIn;
             extension = ext;
             createFile();
         }
