@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using System.Linq;
-using System.Runtime.InteropServices;
 
 namespace Plw2Csv
 {
