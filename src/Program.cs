@@ -212,7 +212,7 @@ namespace Plw2Csv
 
                     int currentLine = 0;
                     // Read the sample data until we've read the correct amount, or there is no more data left.
-                    while (reader.Read(sampleData, 0, 4 * (int)(numChannels + 1)) == 4 * (numChannels + 1) && numberOfSamplesTaken < maxSamples) {
+                    while (reader.Read(sampleData, 0, sampleData.Length) == sampleData.Length && numberOfSamplesTaken < maxSamples) {
                         // Sample number, which is also the time marker
                         int sampleNumber = arr2int(sampleData, 0);
 
